@@ -1,11 +1,16 @@
 #!/usr/bin/env bash
 # Installs from Debian's packages what the tests use and starts it: pcscd with vsmartcard-vpcd (two
 # virtual readers, where stubs/EidCard plays the card), and softhsm2 with opensc for
-# stubs/beidpkcs11.sh. Run as root; safe to run again.
+# stubs/beidpkcs11.sh, and Xvfb on display :99 for the tray app. Run as root; safe to run again.
 set -euo pipefail
-packages="pcscd vsmartcard-vpcd libpcsclite1 softhsm2 opensc"
+packages="pcscd vsmartcard-vpcd libpcsclite1 softhsm2 opensc xvfb"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
-pgrep -x pcscd >/dev/null || /usr/sbin/pcscd
+pgrep -x pcscd >/dev/null || /usr/sbin/pcscd </dev/null >/dev/null 2>&1
+for _ in $(seq 50); do [ -S /run/pcscd/pcscd.comm ] && break; sleep 0.1; done
+if [ ! -e /tmp/.X11-unix/X99 ]; then
+    Xvfb :99 -screen 0 1024x768x24 </dev/null >/dev/null 2>&1 &
+    for _ in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+fi

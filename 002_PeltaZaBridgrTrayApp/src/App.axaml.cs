@@ -214,16 +214,23 @@ public class App : Avalonia.Application
             builder.WebHost.UseUrls("http://localhost:7777");
             var app = builder.Build();
 
-            // Answers every OPTIONS preflight; a request carrying
-            // Access-Control-Request-Private-Network gets the matching allow header so browsers
-            // let public pages call this local server.
-            app.MapMethods("{*path}", new[] { "OPTIONS" }, (HttpContext ctx) =>
+            // An OPTIONS request carrying Access-Control-Request-Private-Network gets the matching
+            // allow header so browsers let public pages call this local server. It is added ahead
+            // of the CORS middleware, which answers preflights itself without reaching endpoints.
+            app.Use((ctx, next) =>
             {
-                if (ctx.Request.Headers.ContainsKey("Access-Control-Request-Private-Network"))
+                if (HttpMethods.IsOptions(ctx.Request.Method) &&
+                    ctx.Request.Headers.ContainsKey("Access-Control-Request-Private-Network"))
                 {
                     ctx.Response.Headers.Append("Access-Control-Allow-Private-Network", "true");
                 }
 
+                return next(ctx);
+            });
+
+            // Answers the OPTIONS requests that are not preflights.
+            app.MapMethods("{*path}", new[] { "OPTIONS" }, (HttpContext ctx) =>
+            {
                 // Vary: Origin keeps caches from reusing a response issued for one origin for
                 // another.
                 ctx.Response.Headers.Append("Vary", "Origin");
