@@ -50,17 +50,9 @@ public sealed class RetrieverTests : IDisposable
 
         foreach (var data in new[] { Retriever.ReadIdentityEFOnWin(), Retriever.ReadIdentityEFOnMac() })
         {
-            Assert.NotNull(data);
-            Assert.Equal("592123456789", data.CardNumber);
-            Assert.Equal("ABCD01", data.ChipNumber);
+            AssertIdentityAndAddress(data);
             Assert.Equal("Antwerpen", data.IssuingMunicipality);
-            Assert.Equal("Peeters", data.Surname);
-            Assert.Equal("Jan Karel", data.FirstNames);
-            Assert.Equal("01 JAN 1985", data.BirthDate);
             Assert.Equal("1234", data.PhotoHashHex);
-            Assert.Equal("Kerkstraat 12", data.AddressStreetAndNumber);
-            Assert.Equal("1000", data.AddressZip);
-            Assert.Equal("Brussel", data.AddressMunicipality);
             Assert.Equal(Photo, data.PhotoJpeg);
             Assert.Equal("000102030405060708090A0B0C0D0E0F", data.CardSerialNumber);
             Assert.Equal((byte)16, data.CardCompCode);
@@ -115,12 +107,17 @@ public sealed class RetrieverTests : IDisposable
         File.WriteAllText(Path.Combine(_folder, "ADDRESS_FILE"), "Kerkstraat 12\n1000\nBrussel\n");
         LoadToken(_folder);
 
-        var data = Retriever.ReadIdentityEFOnMac();
+        AssertIdentityAndAddress(Retriever.ReadIdentityEFOnMac());
+    }
 
+    // The fields of IdentityFile and of the address Kerkstraat 12, 1000 Brussel.
+    private static void AssertIdentityAndAddress([System.Diagnostics.CodeAnalysis.NotNull] Retriever.BelgianEidData? data)
+    {
         Assert.NotNull(data);
         Assert.Equal("592123456789", data.CardNumber);
         Assert.Equal("ABCD01", data.ChipNumber);
         Assert.Equal("Peeters", data.Surname);
+        Assert.Equal("Jan Karel", data.FirstNames);
         Assert.Equal("01 JAN 1985", data.BirthDate);
         Assert.Equal("Kerkstraat 12", data.AddressStreetAndNumber);
         Assert.Equal("1000", data.AddressZip);
