@@ -76,33 +76,13 @@ public class IsoReader : IDisposable
 
     public Response Transmit(CommandApdu command)
     {
-        var response = new Response(Send(command.ToArray()));
-        // T=0 cards tell the right length with 6C xx and keep long answers for GET RESPONSE (61 xx).
-        if (response.SW1 == 0x6C)
-        {
-            var again = command.ToArray();
-            again[^1] = response.SW2;
-            response = new Response(Send(again));
-        }
-        var data = new List<byte>(response.GetData());
-        while (response.SW1 == 0x61)
-        {
-            response = new Response(Send(new byte[] { command.CLA, 0xC0, 0x00, 0x00, response.SW2 }));
-            data.AddRange(response.GetData());
-        }
-        data.Add(response.SW1);
-        data.Add(response.SW2);
-        return new Response(data.ToArray());
-    }
-
-    private byte[] Send(byte[] apdu)
-    {
+        var apdu = command.ToArray();
         var sendPci = new nuint[] { (nuint)ActiveProtocol, (nuint)(2 * IntPtr.Size) };
         var buffer = new byte[258];
         var length = (nuint)buffer.Length;
         WinSCard.Check("SCardTransmit",
             WinSCard.SCardTransmit(_card, sendPci, apdu, (nuint)apdu.Length, 0, buffer, ref length));
-        return buffer[..(int)length];
+        return new Response(buffer[..(int)length]);
     }
 
     public void Dispose()
