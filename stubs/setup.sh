@@ -8,13 +8,14 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
-# A killed pcscd or Xvfb leaves its socket behind: look for the process, not the socket.
-if ! pgrep -x pcscd >/dev/null; then
+# A killed pcscd or Xvfb leaves its socket behind (and a zombie for a while): look for a live
+# process, not for the socket.
+if ! pgrep -r R,S,D -x pcscd >/dev/null; then
     rm -f /run/pcscd/pcscd.comm /run/pcscd/pcscd.pid
     /usr/sbin/pcscd </dev/null >/dev/null 2>&1
 fi
 for _ in $(seq 50); do [ -S /run/pcscd/pcscd.comm ] && break; sleep 0.1; done
-if ! pgrep -f "^Xvfb :99 " >/dev/null; then
+if ! pgrep -r R,S,D -f "^Xvfb :99 " >/dev/null; then
     rm -f /tmp/.X11-unix/X99 /tmp/.X99-lock
     Xvfb :99 -screen 0 1024x768x24 </dev/null >/dev/null 2>&1 &
     for _ in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
