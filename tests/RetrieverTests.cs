@@ -33,14 +33,16 @@ public sealed class RetrieverTests : IDisposable
         (13, Encoding.UTF8.GetBytes("M")),
         (17, new byte[] { 0x12, 0x34 }));
 
+    private static readonly byte[] AddressFile = Tlv(
+        (1, Encoding.UTF8.GetBytes("Kerkstraat 12")), (2, Encoding.UTF8.GetBytes("1000")),
+        (3, Encoding.UTF8.GetBytes("Brussel")));
+
     [Fact]
     public void Pcsc_reads_the_card_through_the_windows_and_mac_calls()
     {
         LoadToken(null);
         File.WriteAllBytes(Path.Combine(_folder, "4031"), IdentityFile);
-        File.WriteAllBytes(Path.Combine(_folder, "4033"),
-            Tlv((1, Encoding.UTF8.GetBytes("Kerkstraat 12")), (2, Encoding.UTF8.GetBytes("1000")),
-                (3, Encoding.UTF8.GetBytes("Brussel"))));
+        File.WriteAllBytes(Path.Combine(_folder, "4033"), AddressFile);
         File.WriteAllBytes(Path.Combine(_folder, "4035"), Photo);
         var cardData = Enumerable.Range(0, 28).Select(i => (byte)i).ToArray();
         cardData[22] = 0x01;
@@ -104,7 +106,7 @@ public sealed class RetrieverTests : IDisposable
     public void Pkcs11_token_with_only_raw_files_fills_identity_and_address_from_them()
     {
         File.WriteAllBytes(Path.Combine(_folder, "DATA_FILE"), IdentityFile);
-        File.WriteAllText(Path.Combine(_folder, "ADDRESS_FILE"), "Kerkstraat 12\n1000\nBrussel\n");
+        File.WriteAllBytes(Path.Combine(_folder, "ADDRESS_FILE"), AddressFile);
         LoadToken(_folder);
 
         AssertIdentityAndAddress(Retriever.ReadIdentityEFOnMac());

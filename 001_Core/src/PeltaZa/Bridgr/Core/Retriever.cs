@@ -188,41 +188,45 @@ public static class Retriever
         var parsed = ParseIdentityEfMinimal(ef);
         if (parsed == null) return;
 
-        // ??= keeps every value already read from named objects; an empty string counts as present
-        // and is not replaced.
-        dto.CardNumber ??= parsed.CardNumber;
-        dto.ChipNumber ??= parsed.ChipNumber;
-        dto.ValidityBeginDate ??= parsed.ValidityBeginDate;
-        dto.ValidityEndDate ??= parsed.ValidityEndDate;
-        dto.NationalNumber ??= parsed.NationalNumber;
-        dto.Surname ??= parsed.Surname;
-        dto.FirstNames ??= parsed.FirstNames;
-        dto.Nationality ??= parsed.Nationality;
-        dto.BirthPlace ??= parsed.BirthPlace;
-        dto.BirthDate ??= parsed.BirthDate;
-        dto.Gender ??= parsed.Gender;
+        // Keeps every value already read from named objects; an empty one counts as missing and
+        // takes the parsed value.
+        static string? OrParsed(string? value, string? parsed) => string.IsNullOrEmpty(value) ? parsed ?? value : value;
+        dto.CardNumber = OrParsed(dto.CardNumber, parsed.CardNumber);
+        dto.ChipNumber = OrParsed(dto.ChipNumber, parsed.ChipNumber);
+        dto.ValidityBeginDate = OrParsed(dto.ValidityBeginDate, parsed.ValidityBeginDate);
+        dto.ValidityEndDate = OrParsed(dto.ValidityEndDate, parsed.ValidityEndDate);
+        dto.IssuingMunicipality = OrParsed(dto.IssuingMunicipality, parsed.IssuingMunicipality);
+        dto.NationalNumber = OrParsed(dto.NationalNumber, parsed.NationalNumber);
+        dto.Surname = OrParsed(dto.Surname, parsed.Surname);
+        dto.FirstNames = OrParsed(dto.FirstNames, parsed.FirstNames);
+        dto.ThirdGivenNameInitial = OrParsed(dto.ThirdGivenNameInitial, parsed.ThirdGivenNameInitial);
+        dto.Nationality = OrParsed(dto.Nationality, parsed.Nationality);
+        dto.BirthPlace = OrParsed(dto.BirthPlace, parsed.BirthPlace);
+        dto.BirthDate = OrParsed(dto.BirthDate, parsed.BirthDate);
+        dto.Gender = OrParsed(dto.Gender, parsed.Gender);
+        dto.Nobility = OrParsed(dto.Nobility, parsed.Nobility);
+        dto.DocumentType = OrParsed(dto.DocumentType, parsed.DocumentType);
+        dto.SpecialStatus = OrParsed(dto.SpecialStatus, parsed.SpecialStatus);
+        dto.PhotoHashHex = OrParsed(dto.PhotoHashHex, parsed.PhotoHashHex);
     }
 
     /// <summary>
     /// ADDRESS file raw:
-    /// on découpe le texte brut en lignes et on remplit les champs d'adresse encore vides.
+    /// comme sur la carte, des enregistrements [tag][len][value] (1=street&number, 2=zip,
+    /// 3=municipality) ; on remplit les champs d'adresse encore vides.
     /// </summary>
     private static void FillFromAddressEf(BelgianEidData dto, byte[] ef)
     {
-        var text = Encoding.UTF8.GetString(ef).Trim('\0', ' ', '\r', '\n');
-        if (string.IsNullOrWhiteSpace(text)) return;
+        var lines = new string?[3];
+        for (int p = 0; p + 2 <= ef.Length && p + 2 + ef[p + 1] <= ef.Length; p += 2 + ef[p + 1])
+            if (ef[p] >= 1 && ef[p] <= 3)
+                lines[ef[p] - 1] = Encoding.UTF8.GetString(ef, p + 2, ef[p + 1]).Trim();
 
-        // heuristique naïve :
-        // STREET_AND_NUMBER\n ZIP\n MUNICIPALITY
-        var lines = text.Split(new[] {'\n', '\r', '|'}, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => s.Trim())
-                        .ToArray();
-
-        if (lines.Length >= 1 && dto.AddressStreetAndNumber == null)
+        if (lines[0] != null && string.IsNullOrEmpty(dto.AddressStreetAndNumber))
             dto.AddressStreetAndNumber = lines[0];
-        if (lines.Length >= 2 && dto.AddressZip == null)
+        if (lines[1] != null && string.IsNullOrEmpty(dto.AddressZip))
             dto.AddressZip = lines[1];
-        if (lines.Length >= 3 && dto.AddressMunicipality == null)
+        if (lines[2] != null && string.IsNullOrEmpty(dto.AddressMunicipality))
             dto.AddressMunicipality = lines[2];
     }
 
