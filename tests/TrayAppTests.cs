@@ -61,14 +61,15 @@ public sealed class TrayAppFixture
     }
 }
 
-public class ByMethodName : ITestCaseOrderer
+// The exit command ends the app, so its test runs last.
+public class ExitCommandLast : ITestCaseOrderer
 {
     public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-        testCases.OrderBy(test => test.TestMethod.Method.Name, StringComparer.Ordinal);
+        testCases.OrderBy(test =>
+            test.TestMethod.Method.Name == nameof(TrayAppTests.Exit_command_stops_the_web_host_and_ends_the_app));
 }
 
-// T4 ends the app, so it runs last.
-[TestCaseOrderer("PeltaZa.Bridgr.Tests.ByMethodName", "PeltaZa.Bridgr.Tests")]
+[TestCaseOrderer("PeltaZa.Bridgr.Tests.ExitCommandLast", "PeltaZa.Bridgr.Tests")]
 public class TrayAppTests : IClassFixture<TrayAppFixture>
 {
     public const string Address = "http://localhost:7777/";
@@ -78,7 +79,7 @@ public class TrayAppTests : IClassFixture<TrayAppFixture>
     public TrayAppTests(TrayAppFixture tray) => _tray = tray;
 
     [Fact]
-    public async Task T2_web_host_answers_root_and_read()
+    public async Task Web_host_answers_root_and_read()
     {
         Assert.Equal("Bridgr up and running!", await _client.GetStringAsync("/"));
         Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/read")).StatusCode);
@@ -88,7 +89,7 @@ public class TrayAppTests : IClassFixture<TrayAppFixture>
     [InlineData("https://app.peltaza.be", true, true)]
     [InlineData("http://127.0.0.1:8080", false, true)]
     [InlineData("https://evilpeltaza.be", false, false)]
-    public async Task T2_preflight_gets_cors_and_the_private_network_header(string origin, bool privateNetwork,
+    public async Task Preflight_gets_cors_and_the_private_network_header(string origin, bool privateNetwork,
         bool allowed)
     {
         var request = CoreServiceTests.Preflight("/read", origin);
@@ -103,7 +104,7 @@ public class TrayAppTests : IClassFixture<TrayAppFixture>
     }
 
     [Fact]
-    public async Task T3_status_command_opens_the_local_page()
+    public async Task Status_command_opens_the_local_page()
     {
         File.Delete(_tray.Opened);
 
@@ -115,7 +116,7 @@ public class TrayAppTests : IClassFixture<TrayAppFixture>
     }
 
     [Fact]
-    public async Task T4_exit_command_stops_the_web_host_and_ends_the_app()
+    public async Task Exit_command_stops_the_web_host_and_ends_the_app()
     {
         Dispatcher.UIThread.Invoke(() => _tray.App.ExitCommand.Execute(null));
 
@@ -124,7 +125,7 @@ public class TrayAppTests : IClassFixture<TrayAppFixture>
     }
 
     [Fact]
-    public void T5_a_start_without_display_writes_an_error_log()
+    public void A_start_without_display_writes_an_error_log()
     {
         var data = Directory.CreateTempSubdirectory("bridgr-data-").FullName;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true };
