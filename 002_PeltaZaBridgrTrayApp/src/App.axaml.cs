@@ -18,15 +18,15 @@ using System.Net.Http.Json;
 
 namespace PeltaZa.Bridgr.TrayApp;
 
-public class App : Avalonia.Application
+public class App : Application
 {
-    private Microsoft.AspNetCore.Builder.WebApplication _webHost = null!;
-    private Avalonia.Controls.Window _hiddenWindow = null!;
+    private WebApplication _webHost = null!;
+    private Window _hiddenWindow = null!;
     private const string IconPath = "avares://PeltaZa.Bridgr.TrayApp/Assets/bridgr";
     private WindowNotificationManager _notificationManager = null!;
     private bool _isShuttingDown = false;
     private WindowIcon? _trayIconSource;
-    public WindowIcon TrayIconSource => _trayIconSource ??= new WindowIcon(AssetLoader.Open(new System.Uri(
+    public WindowIcon TrayIconSource => _trayIconSource ??= new WindowIcon(AssetLoader.Open(new Uri(
         OperatingSystem.IsMacOS() ? $"{IconPath}.icns" : $"{IconPath}.ico")));
 
     public ICommand ShowStatusCommand { get; }
@@ -60,7 +60,7 @@ public class App : Avalonia.Application
             }
             finally
             {
-                var appLifetime = Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+                var appLifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
                 appLifetime?.Shutdown();
             }
         });
@@ -84,11 +84,11 @@ public class App : Avalonia.Application
     {
         try
         {
-            var desktop = ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+            var desktop = ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
             if (desktop != null)
             {
                 // Set the shutdown mode and handle cleanup
-                desktop.ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown;
+                desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 desktop.ShutdownRequested += Desktop_ShutdownRequested;
 
                 // Initialize hidden window and notification manager for macOS
@@ -198,7 +198,7 @@ public class App : Avalonia.Application
     {
         try
         {
-            var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+            var builder = WebApplication.CreateBuilder();
 
             builder.Services.AddCors(options =>
             {
@@ -329,7 +329,7 @@ public class App : Avalonia.Application
             {
                 Dispatcher.UIThread.Post(() =>
                 {
-                    _notificationManager.Show(new Avalonia.Controls.Notifications.Notification(
+                    _notificationManager.Show(new Notification(
                         title,
                         message,
                         NotificationType.Information));
