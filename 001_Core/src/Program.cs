@@ -38,7 +38,7 @@ if (OperatingSystem.IsMacOS())
 
 builder.Services.AddCors(options =>
 {
-    options.AddPolicy("AllowLocalhost", policy =>
+    options.AddPolicy("AllowedOrigins", policy =>
     {
         policy.SetIsOriginAllowed(IsAllowedOrigin)
             .AllowAnyMethod()
@@ -76,13 +76,13 @@ static bool IsAllowedOrigin(string origin)
 var app = builder.Build();
 
 app.UseRouting();
-app.UseCors("AllowLocalhost");
+app.UseCors("AllowedOrigins");
 
 // Answers preflight requests for any path so the CORS policy can add its headers before the real
 // GET.
-app.MapMethods("{*path}", new[] { "OPTIONS" }, () => Results.Ok()).RequireCors("AllowLocalhost");
+app.MapMethods("{*path}", new[] { "OPTIONS" }, () => Results.Ok()).RequireCors("AllowedOrigins");
 
-app.MapGet("/", () => "eID Bridge is running!").RequireCors("AllowLocalhost");
+app.MapGet("/", () => "eID Bridge is running!").RequireCors("AllowedOrigins");
 
 app.MapGet("/debug/pcsc", () =>
 {
@@ -100,7 +100,7 @@ app.MapGet("/debug/pcsc", () =>
         // The full exception text, including stack trace, is sent to the caller.
         return Results.Problem(detail: ex.ToString());
     }
-}).RequireCors("AllowLocalhost");
+}).RequireCors("AllowedOrigins");
 
 app.MapGet("/read", () =>
 {
@@ -126,6 +126,6 @@ app.MapGet("/read", () =>
     {
         return Results.Problem("An error occurred: " + e.Message);
     }
-}).RequireCors("AllowLocalhost");
+}).RequireCors("AllowedOrigins");
 
 app.Run();

@@ -202,7 +202,7 @@ public class App : Application
 
             builder.Services.AddCors(options =>
             {
-                options.AddPolicy("AllowAll", policy =>
+                options.AddPolicy("AllowedOrigins", policy =>
                 {
                     policy
                         .SetIsOriginAllowed(IsAllowedOrigin)
@@ -236,11 +236,11 @@ public class App : Application
                 ctx.Response.Headers.Append("Vary", "Origin");
                 return Results.Ok();
             })
-            .RequireCors("AllowAll");
+            .RequireCors("AllowedOrigins");
 
             // CORS middleware comes before the exception handler and endpoints so rejected origins
             // get no CORS headers on any route.
-            app.UseCors("AllowAll");
+            app.UseCors("AllowedOrigins");
 
             // The error handler repeats the private-network header so the browser can still read
             // the JSON error body.
@@ -255,7 +255,7 @@ public class App : Application
                 await ctx.Response.WriteAsync("{\"error\":\"Internal error\"}");
             }));
 
-            app.MapGet("/", () => "Bridgr up and running!").RequireCors("AllowAll");
+            app.MapGet("/", () => "Bridgr up and running!").RequireCors("AllowedOrigins");
 
             app.MapGet("/read", () =>
             {
@@ -271,7 +271,7 @@ public class App : Application
                 {
                     return Results.Problem($"An error occurred: {ex.Message}");
                 }
-            }).RequireCors("AllowAll");
+            }).RequireCors("AllowedOrigins");
 
             // The field is assigned before StartAsync so a shutdown during startup can still stop
             // the host.
