@@ -217,17 +217,17 @@ public static class Retriever
     /// </summary>
     private static void FillFromAddressEf(BelgianEidData dto, byte[] ef)
     {
-        var lines = new string?[3];
+        var fields = new string?[3];
         for (int p = 0; p + 2 <= ef.Length && p + 2 + ef[p + 1] <= ef.Length; p += 2 + ef[p + 1])
             if (ef[p] >= 1 && ef[p] <= 3)
-                lines[ef[p] - 1] = Encoding.UTF8.GetString(ef, p + 2, ef[p + 1]).Trim();
+                fields[ef[p] - 1] = Encoding.UTF8.GetString(ef, p + 2, ef[p + 1]).Trim();
 
-        if (lines[0] != null && string.IsNullOrEmpty(dto.AddressStreetAndNumber))
-            dto.AddressStreetAndNumber = lines[0];
-        if (lines[1] != null && string.IsNullOrEmpty(dto.AddressZip))
-            dto.AddressZip = lines[1];
-        if (lines[2] != null && string.IsNullOrEmpty(dto.AddressMunicipality))
-            dto.AddressMunicipality = lines[2];
+        if (fields[0] != null && string.IsNullOrEmpty(dto.AddressStreetAndNumber))
+            dto.AddressStreetAndNumber = fields[0];
+        if (fields[1] != null && string.IsNullOrEmpty(dto.AddressZip))
+            dto.AddressZip = fields[1];
+        if (fields[2] != null && string.IsNullOrEmpty(dto.AddressMunicipality))
+            dto.AddressMunicipality = fields[2];
     }
 
     // -------------------------------
